@@ -28,7 +28,8 @@ internal static class Setup
     private static readonly StringBuilder log = new StringBuilder();
     private static bool quiet;
 
-    private static string ProgramDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ClipElm"); } }
+    // Full, because Mono gives ProgramFiles as "" and then starts no program by a relative path.
+    private static string ProgramDir { get { return Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ClipElm")); } }
     private static string DataDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ClipElm"); } }
     private static string ShortcutPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), ShortcutName); } }
 
