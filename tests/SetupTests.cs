@@ -83,4 +83,18 @@ public class SetupTests : IDisposable
         Assert.Contains("Loader /load /quiet /port \"COM3\" -> 0", NewLog("setup.log", setupLogStart));
         Assert.DoesNotContain("Baud", Registry("software/clipelm"));
     }
+
+    [Fact]
+    public void QuietUninstallRemovesWhatInstallPut()
+    {
+        Assert.Equal(0, Setup("/quiet", "/port", "COM3"));
+        string installed = Path.Combine(root, "ClipElm");
+        Assert.Equal(0, Run(Path.Combine(installed, "ClipElmSetup.exe"), "/uninstall", "/quiet"));
+        Assert.Empty(Packages());
+        Assert.Equal("", Registry("software/microsoft/windows/currentversion/uninstall/clipelm"));
+        Assert.Equal("", Registry("software/clipelm"));
+        for (int i = 0; i < 100 && Directory.Exists(installed); i++) Thread.Sleep(100);
+        Assert.False(Directory.Exists(installed));
+        Assert.Matches("driver for Renault CLIP 1.0.332.1006 setup [\\s\\S]* uninstall ", NewLog("setup.log", setupLogStart));
+    }
 }
