@@ -182,15 +182,16 @@ internal static class Setup
         try { File.Delete(ShortcutPath); } catch (Exception) { }
         try { Registry.LocalMachine.DeleteSubKeyTree(UninstallKey); } catch (Exception) { }
         try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ClipElm"); } catch (Exception) { }
-        // The installed files are removed by a detached process a few seconds from now.
+        // DataDir is never deleted, so the logs survive uninstall.
+        Show("ClipElm - ELM327 driver for Renault CLIP was removed. The logs stay in " + DataDir + ".", false);
+        // The installed files are removed by a detached process a few seconds from now. It starts
+        // after the message, so this setup.exe has exited and no longer locks the folder by then.
         ProcessStartInfo cleanup = new ProcessStartInfo("cmd.exe", "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"" + ProgramDir + "\"");
         cleanup.CreateNoWindow = true;
         cleanup.UseShellExecute = false;
         // Running cmd from ProgramDir would hold the folder open and stop its removal.
         cleanup.WorkingDirectory = Path.GetTempPath();
         Process.Start(cleanup);
-        // DataDir is never deleted, so the logs survive uninstall.
-        Show("ClipElm - ELM327 driver for Renault CLIP was removed. The logs stay in " + DataDir + ".", false);
         return 0;
     }
 

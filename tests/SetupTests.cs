@@ -19,11 +19,25 @@ public class SetupTests : IDisposable
 
     int Run(string exe, params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs/windows"));
-        foreach (string arg in new[] { root, "mono", exe }.Concat(args)) psi.ArgumentList.Add(arg);
-        using var p = Process.Start(psi);
+        using var p = Start(exe, args);
         p.WaitForExit();
         return p.ExitCode;
+    }
+
+    Process Start(string exe, params string[] args)
+    {
+        var psi = new ProcessStartInfo(Path.Combine(Repo, "stubs/windows"));
+        foreach (string arg in new[] { root, "mono", exe }.Concat(args)) psi.ArgumentList.Add(arg);
+        return Process.Start(psi);
+    }
+
+    // Presses a key in the visible window titled "ClipElm setup", waiting until there is one.
+    static void Press(string key)
+    {
+        var psi = new ProcessStartInfo("xdotool");
+        foreach (string arg in new[] { "search", "--sync", "--onlyvisible", "--name", "ClipElm setup", "key", key }) psi.ArgumentList.Add(arg);
+        using var p = Process.Start(psi);
+        p.WaitForExit();
     }
 
     static long LogLength(string name) { var f = new FileInfo(Path.Combine(DataDir, name)); return f.Exists ? f.Length : 0; }
@@ -96,5 +110,33 @@ public class SetupTests : IDisposable
         for (int i = 0; i < 100 && Directory.Exists(installed); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(installed));
         Assert.Matches("driver for Renault CLIP 1.0.332.1006 setup [\\s\\S]* uninstall ", NewLog("setup.log", setupLogStart));
+    }
+
+    [Fact]
+    public void InteractiveUninstallRemovesTheFolderAfterItsLastMessage()
+    {
+        Assert.Equal(0, Setup("/quiet", "/port", "COM3"));
+        string installed = Path.Combine(root, "ClipElm");
+        using var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24") { RedirectStandardOutput = true });
+        Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+        using var setup = Start(Path.Combine(installed, "ClipElmSetup.exe"), "/uninstall");
+        try
+        {
+            Press("Return");
+            for (int i = 0; i < 100 && Registry("software/clipelm") != ""; i++) Thread.Sleep(100);
+            // The removal waits about 3 s once started, so a running setup.exe would be removed here.
+            Thread.Sleep(5000);
+            Assert.True(Directory.Exists(installed));
+            Press("Return");
+            Assert.True(setup.WaitForExit(10000));
+            Assert.Equal(0, setup.ExitCode);
+            for (int i = 0; i < 100 && Directory.Exists(installed); i++) Thread.Sleep(100);
+            Assert.False(Directory.Exists(installed));
+        }
+        finally
+        {
+            if (!setup.HasExited) setup.Kill(true);
+            xvfb.Kill();
+        }
     }
 }
