@@ -64,11 +64,11 @@ internal static class Setup
 
     private static int Install(string port, string baud)
     {
-        Log("ClipElm - ELM327 driver for Renault CLIP 1.0.332.1006 setup  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        Log(Product + " " + BuildInfo.Version + " setup  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         if (!quiet)
         {
             DialogResult go = MessageBox.Show(
-                "Install ClipElm - ELM327 driver for Renault CLIP, version 1.0.332.1006?" + Environment.NewLine + Environment.NewLine +
+                "Install " + Product + ", version " + BuildInfo.Version + "?" + Environment.NewLine + Environment.NewLine +
                 "Your ELM327 adapter is shown to CLIP as the RLT2002 CAN and ISO interfaces. After setup, pick the adapter's port in the loader and press Load driver.",
                 Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
             // 1602 is the Windows Installer exit code for a user cancel, so callers treat this
@@ -128,7 +128,7 @@ internal static class Setup
 
         if (!quiet)
         {
-            string text = "ClipElm - ELM327 driver for Renault CLIP 1.0.332.1006 is installed." + Environment.NewLine + Environment.NewLine +
+            string text = Product + " " + BuildInfo.Version + " is installed." + Environment.NewLine + Environment.NewLine +
                           (driverInstalled ? "The driver was loaded again with your saved port." : "The loader opens now: pick the ELM327 port and press Load driver.") +
                           Environment.NewLine + Environment.NewLine +
                           "You find the loader later in the Start menu: ClipElm ELM327 driver loader.";
@@ -165,10 +165,10 @@ internal static class Setup
 
     private static int Uninstall()
     {
-        Log("ClipElm - ELM327 driver for Renault CLIP 1.0.332.1006 uninstall  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+        Log(Product + " " + BuildInfo.Version + " uninstall  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         if (!quiet)
         {
-            DialogResult go = MessageBox.Show("Remove ClipElm - ELM327 driver for Renault CLIP?" + Environment.NewLine + Environment.NewLine + "Close CLIP first.",
+            DialogResult go = MessageBox.Show("Remove " + Product + "?" + Environment.NewLine + Environment.NewLine + "Close CLIP first.",
                 Title, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
             if (go != DialogResult.OK) return 1602;
         }
@@ -183,7 +183,7 @@ internal static class Setup
         try { Registry.LocalMachine.DeleteSubKeyTree(UninstallKey); } catch (Exception) { }
         try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ClipElm"); } catch (Exception) { }
         // DataDir is never deleted, so the logs survive uninstall.
-        Show("ClipElm - ELM327 driver for Renault CLIP was removed. The logs stay in " + DataDir + ".", false);
+        Show(Product + " was removed. The logs stay in " + DataDir + ".", false);
         // The installed files are removed by a detached process a few seconds from now. It starts
         // after the message, so this setup.exe has exited and no longer locks the folder by then.
         ProcessStartInfo cleanup = new ProcessStartInfo("cmd.exe", "/c ping 127.0.0.1 -n 4 > nul & rmdir /s /q \"" + ProgramDir + "\"");
