@@ -261,8 +261,8 @@ internal static class Setup
             try
             {
                 using (source)
-                using (FileStream target2 = File.Create(target))
-                    source.CopyTo(target2);
+                using (FileStream file = File.Create(target))
+                    source.CopyTo(file);
                 break;
             }
             catch (IOException)
